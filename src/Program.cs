@@ -134,7 +134,7 @@ namespace CertCompanion
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Unexpected error occured!", ex);
+                Console.WriteLine("Unexpected error occured! {0}", ex);
             }
 
             Console.WriteLine($"Certificate installation failed unexpected for  Host: '{m_strHostname}'.");
@@ -180,12 +180,12 @@ namespace CertCompanion
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
-                Console.WriteLine($"LoadCertificateFromStore() failed!", ex);
+                Console.WriteLine("LoadCertificateFromStore() failed! {0}", ex);
                 throw;
             }
             catch (Exception ex)
             {
-                Console.WriteLine("LoadCertificateFromStore() failed unexpected!", ex);
+                Console.WriteLine("LoadCertificateFromStore() failed unexpected! {0}", ex);
                 throw;
             }
 
@@ -222,7 +222,7 @@ namespace CertCompanion
                     var certificate = certRequest.CreateSelfSigned(utcStart, utcEnd);
 
                     // Convert the certificate to an X509Certificate2 object
-                    X509Certificate2 x509 = new X509Certificate2(certificate.Export(X509ContentType.Pfx, password), password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                    X509Certificate2 x509 = new X509Certificate2(certificate.Export(X509ContentType.Pfx, password), password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.MachineKeySet);
 
                     // This is the same instance as x509, not a copy. The friendly name set on line
                     // 218 therefore replaces the one set on line 206 on this object, and the root
@@ -266,7 +266,7 @@ namespace CertCompanion
             {
                 // Any failure, including one after the certificate has already been added to the
                 // personal store, ends up as a null return.
-                Console.WriteLine("GenerateAndInstallCertificate() failed unexpected!", ex);
+                Console.WriteLine("GenerateAndInstallCertificate() failed unexpected! {0}", ex);
             }
 
             return null;
@@ -292,7 +292,7 @@ namespace CertCompanion
             }
             catch (Exception ex)
             {
-                Console.WriteLine("CreateRandomizedStringAsPassword() failed unexpected!", ex);
+                Console.WriteLine("CreateRandomizedStringAsPassword() failed unexpected! {0}", ex);
             }
 
             // Null is returned only if random generation throws.
