@@ -224,11 +224,6 @@ namespace CertCompanion
                     // Convert the certificate to an X509Certificate2 object
                     X509Certificate2 x509 = new X509Certificate2(certificate.Export(X509ContentType.Pfx, password), password, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.MachineKeySet);
 
-                    // This is the same instance as x509, not a copy. The friendly name set on line
-                    // 218 therefore replaces the one set on line 206 on this object, and the root
-                    // store receives the same certificate as the personal store.
-                    X509Certificate2 intermediateCert = x509;
-
                     // FriendlyName can only be set on Windows. On other platforms the certificate
                     // keeps an empty friendly name, so LoadCertificateFromStore would never match
                     // it.
@@ -246,17 +241,19 @@ namespace CertCompanion
                         store.Add(x509);
                     }
 
+                    // The root store receives the same instance as the personal store, not a copy.
+                    // The friendly name set here therefore replaces the one set above on it.
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     {
-                        intermediateCert.FriendlyName = m_strRootCertificateFriendlyName;
+                        x509.FriendlyName = m_strRootCertificateFriendlyName;
                     }
 
                     // Adding the self-signed certificate to the trusted root store lets the chain
-                    // validation used on line 144 succeed on later runs.
+                    // validation in LoadCertificateFromStore succeed on later runs.
                     using (X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
                     {
                         store.Open(OpenFlags.ReadWrite);
-                        store.Add(intermediateCert);
+                        store.Add(x509);
                     }
 
                     return x509;
