@@ -147,7 +147,6 @@ namespace CertCompanion
         /// <returns>The X509Certificate matching the specified host name, friendly name, and expiration date.</returns>
         private static X509Certificate2? LoadCertificateFromStore()
         {
-            X509Certificate2? selectedCertificate = null;
             try
             {
                 using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
@@ -189,8 +188,8 @@ namespace CertCompanion
                 throw;
             }
 
-            // This is reached only when nothing matched, so it is always null here.
-            return selectedCertificate;
+            // This is reached only when nothing matched.
+            return null;
         }
 
 
