@@ -177,7 +177,7 @@ namespace CertCompanion
                     }
                 }
             }
-            catch (System.Security.Cryptography.CryptographicException ex)
+            catch (CryptographicException ex)
             {
                 Console.WriteLine("LoadCertificateFromStore() failed! {0}", ex);
                 throw;
